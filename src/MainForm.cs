@@ -65,6 +65,9 @@ namespace Beetle {
                 host.Start();
                 RefreshRecent();
                 ReportDevice(false);
+                if (NativeCfg.Current.AutoUpdate) new Thread(() => {
+                    try { string v = Bnp.S(Http.Json(Http.Get(Cfg.Api("config.php"))), "version"); if (v != "" && v != "1.0.0") Status("发现新版本 " + v + "，请到官网下载更新"); } catch { }
+                }) { IsBackground = true }.Start();
 
                 reportTimer = new System.Windows.Forms.Timer { Interval = 300000 };
                 reportTimer.Tick += (c, d) => ReportDevice(true);

@@ -18,10 +18,10 @@ namespace Beetle.Tests {
                 foreach (var kv in H.Get<Dictionary<string, Button>>(f, "navs")) { kv.Value.PerformClick(); Assert.True(pages[kv.Key].Visible); }
                 Assert.Equal(6, pages.Count);
                 Assert.Contains("BNP/1", pages["about"].Controls[2].Controls[0].Text);
-                H.Click(f, "✕"); Assert.False(f.Visible);
+                H.Click(f, "✕"); Assert.False(f.Visible); f.Close();
             }
             NativeCfg.Current.StartMinimized = true; NativeCfg.Save();
-            using (var f = new MainForm()) { f.Show(); H.Pump(() => !f.Visible, 3000); Assert.False(f.Visible); }
+            using (var f = new MainForm()) { f.Show(); H.Pump(() => !f.Visible, 3000); Assert.False(f.Visible); f.Close(); }
         }
 
         [Fact]
@@ -29,7 +29,7 @@ namespace Beetle.Tests {
             H.Fresh();
             string id = Cfg.DeviceId; Cfg.DeviceId = ""; Cfg.Load();
             Assert.Matches("^[0-9]{9}$", id); Assert.Equal(id, Cfg.DeviceId);
-            using (var f = new MainForm()) { f.Show(); H.Click(f, "复制 ID"); Assert.Equal(id, Clipboard.GetText()); }
+            using (var f = new MainForm()) { f.Show(); H.Click(f, "复制 ID"); Assert.Equal(id, Clipboard.GetText()); f.Close(); }
         }
 
         [Fact]
@@ -42,7 +42,7 @@ namespace Beetle.Tests {
                 H.Get<CheckBox>(sp, "chkTls").Checked = true; H.Get<CheckBox>(sp, "chkAutoStart").Checked = true;
                 H.Click(sp, "保存设置");
                 H.Get<TextBox>(sp, "txtQuality").Text = "50"; H.Click(sp, "重新载入");
-                Assert.Equal("95", H.Get<TextBox>(sp, "txtQuality").Text);
+                Assert.Equal("95", H.Get<TextBox>(sp, "txtQuality").Text); f.Close();
             }
             NativeCfg.Load(); Cfg.Site = ""; Cfg.Load();
             Assert.Equal(95, NativeCfg.Current.Quality); Assert.Equal(1, NativeCfg.Current.Fps); Assert.Equal("127.0.0.2", NativeCfg.Current.ServerHost);
@@ -57,7 +57,7 @@ namespace Beetle.Tests {
             using (var f = new MainForm()) {
                 f.Show(); H.Get<Dictionary<string, Button>>(f, "navs")["sessions"].PerformClick();
                 var g = H.Get<DataGridView>(f, "dgSessions");
-                Assert.Equal(2, g.Rows.Count); Assert.Equal("second", g.Rows[0].Cells["detail"].Value);
+                Assert.Equal(2, g.Rows.Count); Assert.Equal("second", g.Rows[0].Cells["detail"].Value); f.Close();
             }
         }
 
@@ -68,7 +68,7 @@ namespace Beetle.Tests {
                 f.Show(); H.Get<Dictionary<string, Button>>(f, "navs")["diag"].PerformClick();
                 var t = H.Get<TextBox>(f, "txtDiag");
                 Assert.True(H.Pump(() => t.Text.Contains("[6]")));
-                Assert.Contains("[3] 官网 API : 不可达", t.Text); Assert.Contains("[4] 被控服务 : 离线", t.Text); Assert.Matches(@"\d+x\d+ / \d+ 台显示器", t.Text);
+                Assert.Contains("[3] 官网 API : 不可达", t.Text); Assert.Contains("[4] 被控服务 : 离线", t.Text); Assert.Matches(@"\d+x\d+ / \d+ 台显示器", t.Text); f.Close();
             }
         }
     }
