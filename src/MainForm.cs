@@ -337,7 +337,7 @@ namespace Beetle {
         }
 
         private void DoConnect(bool viewOnly = false) {
-            string peer = txtPeer.Text.Trim();
+            string peer = txtPeer.Text.Trim(), pass = txtPeerPass.Text;
             if (peer.Length < 4) { MessageBox.Show(this, "请填写伙伴的远程 ID"); return; }
             if (peer == Cfg.DeviceId) { MessageBox.Show(this, "不能连接本机，请填写伙伴的远程 ID"); return; }
             if (string.IsNullOrEmpty(Cfg.Token)) {
@@ -355,7 +355,7 @@ namespace Beetle {
                     return;
                 }
                 string mode = viewOnly ? "view" : NativeCfg.Current.DefaultMode;
-                if (!s.ConnectTarget(peer, mode, NativeCfg.Current.SessionPassword, NativeCfg.Current.ConnectTimeout)) {
+                if (!s.ConnectTarget(peer, mode, pass != "" ? pass : NativeCfg.Current.SessionPassword, NativeCfg.Current.ConnectTimeout)) {
                     UI(() => { btnConnect.Enabled = true; Status("连接失败：" + s.LastError);
                         MessageBox.Show(this, "连接失败：" + s.LastError); });
                     s.Dispose();
