@@ -80,5 +80,31 @@ namespace Beetle.Tests {
                 H.Call(v, "ProcessCmdKey", new Message(), Keys.A); Assert.Contains(65, keys); v.Close();
             }
         }
+
+        [Fact]
+        public void FilesListDownloadAndUploadInChunks() {
+            using (var srv = new Server("mike")) {
+                string root = NativeCfg.Current.FileRoot = Path.Combine(NativeCfg.SaveDir, "root"), local = Path.Combine(NativeCfg.SaveDir, "up.bin");
+                Directory.CreateDirectory(Path.Combine(root, "sub")); var data = new byte[300000]; new System.Random(1).NextBytes(data);
+                File.WriteAllBytes(Path.Combine(root, "big.bin"), data); File.WriteAllBytes(local, data.Reverse().ToArray());
+                srv.StartHost(); var f = new RemoteFileForm(H.Session("control"), Cfg.DeviceId); f.Show();
+                Assert.True(H.Pump(() => H.Get<ListView>(f, "list").Items.Count == 2));
+                H.Call(f, "Download", "big.bin", local + ".dl"); H.Call(f, "Upload", local);
+                Assert.True(H.Pump(() => H.Get<FileStream>(f, "download") == null && File.Exists(Path.Combine(root, "up.bin")) && new FileInfo(Path.Combine(root, "up.bin")).Length == data.Length));
+                Assert.Equal(data, File.ReadAllBytes(local + ".dl")); Assert.Equal(File.ReadAllBytes(local), File.ReadAllBytes(Path.Combine(root, "up.bin"))); f.Close();
+            }
+        }
+
+        [Fact]
+        public void SandboxRefusesEscapesAbsolutePathsAndAllowFileOff() {
+            using (var srv = new Server("nina")) {
+                NativeCfg.Current.FileRoot = NativeCfg.SaveDir; srv.StartHost();
+                var cs = H.Session("control"); var r = Results(cs);
+                cs.Send(Bnp.M("t", "fs.list", "path", "..")); cs.Send(Bnp.M("t", "fs.get", "path", "a/../../x")); cs.Send(Bnp.M("t", "fs.list", "path", "/etc"));
+                Assert.True(H.Pump(() => r.Count == 3)); Assert.All(r, h => Assert.Equal("路径越界，已拒绝", Bnp.S(h, "msg")));
+                NativeCfg.Current.AllowFile = false; cs.Send(Bnp.M("t", "fs.list", "path", ""));
+                Assert.True(H.Pump(() => r.Count == 4)); Assert.Equal("对方未允许文件管理", Bnp.S(r[3], "msg"));
+            }
+        }
     }
 }
