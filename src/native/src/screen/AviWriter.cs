@@ -14,9 +14,6 @@ namespace Beetle.Native {
         public int Frames { get { return frames; } }
 
         public AviWriter(string path, int width, int height, int fps) {
-            if (width <= 0 || width > short.MaxValue) throw new ArgumentOutOfRangeException("width");
-            if (height <= 0 || height > short.MaxValue) throw new ArgumentOutOfRangeException("height");
-            if (fps <= 0) throw new ArgumentOutOfRangeException("fps");
             this.width = width; this.height = height; this.fps = fps;
             ix = new BinaryWriter(index);
             bw = new BinaryWriter(new FileStream(path, FileMode.Create, FileAccess.Write, FileShare.Read));
@@ -24,8 +21,6 @@ namespace Beetle.Native {
         }
 
         public void AddFrame(byte[] jpeg) {
-            if (jpeg == null) throw new ArgumentNullException("jpeg");
-            if (bw == null) throw new ObjectDisposedException("AviWriter");
             long pos = bw.BaseStream.Position;
             Fcc(bw, "00dc"); bw.Write(jpeg.Length); bw.Write(jpeg);
             if ((jpeg.Length & 1) == 1) bw.Write((byte)0);
