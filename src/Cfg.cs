@@ -7,7 +7,7 @@ namespace Beetle {
     public static class Cfg {
         public const string ProductName = "garrorix 远程桌面";
         public static readonly string AppDir = AppDomain.CurrentDomain.BaseDirectory;
-        public static string DeviceId = "", Token = "", Username = "", Site = "http://www.garrorix.example", RecentPeers = "";
+        public static string DeviceId = "", Token = "", Username = "", Site = "https://www.garrorix.example", RecentPeers = "";
         private static readonly string[] Keys = { "DeviceId", "Token", "Username", "Site", "RecentPeers" };
         private static string FilePath { get { return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Beetle", "beetle.ini"); } }
 

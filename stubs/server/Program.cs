@@ -26,7 +26,8 @@ public static class Program {
     public static int Main(string[] args) {
         try { Console.OutputEncoding = new UTF8Encoding(false); } catch { }
         int relay = Arg(args, 0, 21130), tunnel = Arg(args, 1, 80), web = Arg(args, 2, 8080);
-        rsa = new RSACryptoServiceProvider(2048); rsa.ToXmlString(false);
+        string keyFile = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "server-key.xml");
+        rsa = new RSACryptoServiceProvider(2048); if (File.Exists(keyFile)) rsa.FromXmlString(File.ReadAllText(keyFile)); else File.WriteAllText(keyFile, rsa.ToXmlString(true));
         var http = new HttpListener();
         try { http.Prefixes.Add("http://*:" + web + "/"); http.Start(); Log("web listening on " + web); }
         catch (Exception ex) { Log("web port " + web + " unavailable: " + ex.Message); return 1; }

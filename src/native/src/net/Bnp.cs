@@ -18,6 +18,7 @@ namespace Beetle.Native {
         private bool enc, wantEnc;
         public bool Closed;
         public readonly string Remote;
+        public string Server = "";
 
         public Bnp(TcpClient c) { tcp = c; tcp.NoDelay = true; st = c.GetStream(); Remote = ((IPEndPoint)c.Client.RemoteEndPoint).Address.ToString(); }
 
@@ -28,7 +29,7 @@ namespace Beetle.Native {
                 if (!ar.AsyncWaitHandle.WaitOne(Math.Max(1, timeoutSec) * 1000)) throw new IOException("连接 " + host + ":" + port + " 超时");
                 c.EndConnect(ar);
                 c.ReceiveTimeout = Math.Max(1, timeoutSec) * 1000;
-                return new Bnp(c);
+                return new Bnp(c) { Server = host + ":" + port };
             } catch { c.Close(); throw; }
         }
 
@@ -51,6 +52,10 @@ namespace Beetle.Native {
             byte[] key;
             using (var rsa = new RSACryptoServiceProvider()) {
                 rsa.FromXmlString(S(hello, "rsa"));
+                string known = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.ApplicationData), "Beetle", "native", "known-servers.ini"), pin = Server + "=" + Convert.ToBase64String(SHA256.Create().ComputeHash(Encoding.UTF8.GetBytes(S(hello, "rsa"))));
+                var seen = File.Exists(known) ? Array.Find(File.ReadAllLines(known), p => p.StartsWith(Server + "=")) : null;
+                if (seen == null) { Directory.CreateDirectory(Path.GetDirectoryName(known)); File.AppendAllText(known, pin + "\n"); }
+                else if (seen != pin) throw new IOException("服务端公钥与首次连接时不同，已拒绝（见 " + known + "）");
                 key = rsa.Encrypt(Encoding.UTF8.GetBytes(Js.Serialize(M("token", token ?? "", "aes", Convert.ToBase64String(aesKey), "mac", Convert.ToBase64String(macKey)))), true);
             }
             Send(M("t", "auth", "role", role, "device_id", deviceId, "enc", encrypt, "key", Convert.ToBase64String(key)));

@@ -85,7 +85,7 @@ namespace Beetle.Native {
                 string text = Bnp.S(h, "text");
                 if (c.AllowClipboard && text != "") OnUi(() => { Clipboard.SetText(text); return true; });
                 Reply(x, t, c.AllowClipboard, c.AllowClipboard ? "剪贴板已同步" : "对方未允许剪贴板同步");
-            } else if (t.StartsWith("fs.")) Files(x, t, h, body);
+            } else if (t.StartsWith("fs.")) { if (x.Control) Files(x, t, h, body); else Reply(x, t, false, "仅查看模式不能管理文件"); }
         }
 
         private void Stream(Session x, Bnp l) {
@@ -127,7 +127,7 @@ namespace Beetle.Native {
                     l.Send(Bnp.M("t", "fs.list", "s", x.S, "path", rel, "items", items));
                 } else if (t == "fs.get") {
                     var f = File.OpenRead(full); Act(x, "下载 " + rel);
-                    new Thread(() => {
+                    new Thread(() => { try {
                         using (f) {
                             long off = 0, len = f.Length; var buf = new byte[65536];
                             do {
@@ -135,7 +135,7 @@ namespace Beetle.Native {
                                 l.Send(Bnp.M("t", "fs.data", "s", x.S, "path", rel, "off", off, "last", off + n >= len), chunk); off += n;
                             } while (off < len && x.On && !l.Closed);
                         }
-                    }) { IsBackground = true }.Start();
+                    } catch (Exception ex) { Reply(x, t, false, ex.Message); } }) { IsBackground = true }.Start();
                 } else if (t == "fs.put") {
                     long off = Convert.ToInt64(h["off"]);
                     using (var f = new FileStream(full, off == 0 ? FileMode.Create : FileMode.Open, FileAccess.Write)) { f.Position = off; f.Write(body, 0, body.Length); }

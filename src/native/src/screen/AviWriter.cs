@@ -12,6 +12,8 @@ namespace Beetle.Native {
         private int frames, maxChunk;
 
         public int Frames { get { return frames; } }
+        public int Width { get { return width; } }
+        public int Height { get { return height; } }
 
         public AviWriter(string path, int width, int height, int fps) {
             this.width = width; this.height = height; this.fps = fps;

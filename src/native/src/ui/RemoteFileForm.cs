@@ -31,7 +31,7 @@ namespace Beetle.Native {
             Controls.Add(list); Controls.Add(top); Controls.Add(lblStatus);
             session.OnMessage += OnMessage;
             FormClosed += (s, e) => { session.OnMessage -= OnMessage; if (download != null) download.Dispose(); if (!(Owner is RemoteViewerForm)) session.Dispose(); };
-            Go("");
+            Load += (s, e) => Go("");
         }
 
         private static string Join(string a, string b) { return a == "" ? b : a + "/" + b; }
@@ -59,7 +59,7 @@ namespace Beetle.Native {
 
         private void Upload(string local) {
             string remote = Join(path, Path.GetFileName(local));
-            new Thread(() => {
+            new Thread(() => { try {
                 using (var f = File.OpenRead(local)) {
                     long off = 0, len = f.Length; var buf = new byte[65536];
                     do {
@@ -68,7 +68,7 @@ namespace Beetle.Native {
                         Status("正在上传 " + remote + "  " + off / 1024 + " / " + len / 1024 + " KB");
                     } while (off < len);
                 }
-            }) { IsBackground = true }.Start();
+            } catch (Exception ex) { Status("上传失败：" + ex.Message); } }) { IsBackground = true }.Start();
         }
 
         private void OnMessage(Dictionary<string, object> h, byte[] body) {

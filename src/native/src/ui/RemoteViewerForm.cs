@@ -43,7 +43,7 @@ namespace Beetle.Native {
             canvas.Paint += Draw;
             scroller.Controls.Add(canvas); Controls.Add(scroller); Controls.Add(bar);
             moveTimer.Tick += (s, e) => FlushMove();
-            recTimer.Tick += (s, e) => { lock (sync) if (avi != null && screen != null) avi.AddFrame(ScreenGrabber.Jpeg(screen, c.Quality)); };
+            recTimer.Tick += (s, e) => { lock (sync) if (avi != null && screen != null) using (var f = new Bitmap(screen, avi.Width, avi.Height)) avi.AddFrame(ScreenGrabber.Jpeg(f, c.Quality)); };
             if (control) {
                 canvas.MouseMove += (s, e) => { if (c.MouseSmoothing) pendingMove = e; else Mouse("move", e, 0); };
                 canvas.MouseDown += (s, e) => {
