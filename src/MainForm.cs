@@ -420,8 +420,7 @@ namespace Beetle {
         }
 
         private static void AddCol(DataGridView g, string name, string header, int width) {
-            DataGridViewColumn c = new DataGridViewTextBoxColumn { Name = name, HeaderText = header, DataPropertyName = name, Width = width };
-            g.Columns.Add(c);
+            g.Columns.Add(new DataGridViewTextBoxColumn { Name = name, HeaderText = header, DataPropertyName = name, Width = width });
         }
 
         private void FillDevices(List<Dictionary<string, object>> list) {
@@ -490,7 +489,7 @@ namespace Beetle {
                 Array.Sort(files);
                 Array.Reverse(files);
                 foreach (var f in files) {
-                    foreach (var ln in File.ReadAllLines(f, System.Text.Encoding.UTF8)) lines.Add(ln);
+                    foreach (var ln in File.ReadAllLines(f, Encoding.UTF8)) lines.Add(ln);
                     if (lines.Count > 800) break;
                 }
                 lines.Reverse();

@@ -8,8 +8,8 @@ namespace Beetle.Native {
     public sealed class SettingsPanel : Panel {
         private static readonly string[] Names = { "基本设置", "连接设置", "显示设置", "键鼠设置",
                                                     "快捷键设置", "安全设置", "网络设置" };
-        private readonly Button[] segBtns = new Button[7];
-        private readonly Panel[] groups = new Panel[7];
+        private readonly Button[] segBtns = new Button[Names.Length];
+        private readonly Panel[] groups = new Panel[Names.Length];
         private SmoothPanel segBar, content, foot, segIndicator;
         private int activeGroup = 0;
 
